@@ -692,7 +692,7 @@ namespace HandicappedCompany
             float windup = (float)(rng.NextDouble() * 3.0 + 4.5);
             // In 45% of runs the pop-up clip is passed after the theme; otherwise null is passed.
             bool withJackReveal = rng.NextDouble() < 0.45;
-            runner.StartJesterWindup(player, _jesterTheme, withJackReveal ? _jesterPopUp : null, windup, occludeCrank: true);
+            runner.StartJesterWindup(player, _jesterTheme, withJackReveal ? _jesterPopUp : null, windup, forceMuffled: true);
         }
 
         private static void SpawnOldBirdSalvo(PlayerControllerB player, System.Random rng)

@@ -14,7 +14,6 @@ using UnityEngine;
 using Unity.Netcode;
 using GameNetcodeStuff;
 using HarmonyLib;
-using DunGen;
 
 namespace HandicappedCompany
 {

@@ -41,8 +41,8 @@ internal static class RoundLifecyclePatch
         if (state.HandicapRolledThisRound)
             return;
 
-        // Clears any leftover handicap quietly so the new roll starts from None.
-        state.ResetHandicap(suppressMessages: true);
+        // Clears any leftover handicap and its rejoin record so the new roll starts from None.
+        state.ResetHandicap(clearSavedRejoin: true);
 
         // Prefers the level table entry for levelID and falls back to the round manager's current
         // level when the table is missing or the index is out of range, for example levelID -1.
@@ -336,7 +336,7 @@ internal static class RoundLifecyclePatch
         if (HandicapState.Instance.IsActive(HandicapType.Illiterate))
             HandicapState.Instance.NeedsHudRevealAfterRound = true;
 
-        HandicapState.Instance.ResetHandicap(suppressMessages: true);
+        HandicapState.Instance.ResetHandicap(clearSavedRejoin: true);
     }
 
     [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.ReviveDeadPlayers))]
@@ -354,14 +354,14 @@ internal static class RoundLifecyclePatch
     }
 
     /// <summary>
-    /// Resets with messages shown and drops cached hallucination audio when the round manager is
-    /// torn down.
+    /// Resets but keeps the rejoin record, so a reconnecting player still finds it, and drops
+    /// cached hallucination audio when the round manager is torn down.
     /// </summary>
     [HarmonyPatch(typeof(RoundManager), nameof(RoundManager.OnDestroy))]
     [HarmonyPostfix]
     private static void OnRoundManagerDestroy()
     {
-        HandicapState.Instance.ResetHandicap(suppressMessages: false);
+        HandicapState.Instance.ResetHandicap(clearSavedRejoin: false);
         HallucinationAudio.ResetCache();
     }
 
@@ -372,7 +372,7 @@ internal static class RoundLifecyclePatch
         // Once the local player is dead and spectating, the handicap no longer applies, so it is
         // cleared.
         if (HandicapState.IsLocalPlayer(__instance))
-            HandicapState.Instance.ResetHandicap(suppressMessages: true);
+            HandicapState.Instance.ResetHandicap(clearSavedRejoin: true);
     }
 
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.KillPlayer))]
@@ -381,6 +381,6 @@ internal static class RoundLifecyclePatch
     {
         // Death of the local player clears the handicap; other players' deaths are ignored.
         if (HandicapState.IsLocalPlayer(__instance))
-            HandicapState.Instance.ResetHandicap(suppressMessages: true);
+            HandicapState.Instance.ResetHandicap(clearSavedRejoin: true);
     }
 }
