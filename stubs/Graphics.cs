@@ -142,7 +142,7 @@ namespace UnityEngine
             if (_drawnDarkness is float darkness && Math.Abs(darkness - _shownDarkness) >= 0.1f)
             {
                 _shownDarkness = darkness;
-                Console.WriteLine($"[screen] darkened to {darkness:0.00}");
+                Console.WriteLine($"[screen] darkness {darkness:0.00}");
             }
             else if (_drawnDarkness == null && _shownDarkness > 0f)
             {

@@ -1,12 +1,13 @@
 /*
- * Loads the plug-in once per test run, as the loader does: a kept game object gets the Plugin
- * component, whose Awake binds the config and applies the patches. The config folder and the
- * PlayerPrefs file live in a temporary folder. Tests share the patches and HandicapState.Instance,
- * so none of them run in parallel.
+ * Loads the plug-ins once per test run through the example's loader, as the loader does: a kept
+ * game object gets the reconnect plug-in and the Plugin component, whose Awake binds the config and
+ * applies the patches. The config folder and the PlayerPrefs file live in a temporary folder. Tests
+ * share the patches and HandicapState.Instance, so none of them run in parallel.
  */
 using System;
 using System.IO;
 using BepInEx;
+using HandicappedCompany.Example;
 using UnityEngine;
 using Xunit;
 
@@ -23,12 +24,7 @@ namespace HandicappedCompany.Tests
             Paths.ConfigPath = Path.Combine(Folder, "config");
             PlayerPrefs.FilePath = Path.Combine(Folder, "PlayerPrefs.txt");
             Plugin plugin = null;
-            string log = Capture(() =>
-            {
-                var manager = new GameObject("BepInEx_Manager");
-                UnityEngine.Object.DontDestroyOnLoad(manager);
-                plugin = (Plugin)manager.AddComponent(typeof(Plugin));
-            });
+            string log = Capture(() => plugin = HostLoader.LoadPlugins());
             return (plugin, log);
         });
 
