@@ -6,6 +6,8 @@
  */
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using HandicappedCompany.Example;
 using UnityEngine;
@@ -46,6 +48,78 @@ namespace HandicappedCompany.Tests
                 Console.SetOut(previous);
             }
             return writer.ToString();
+        }
+    }
+}
+
+namespace HandicappedCompany.Tests
+{
+    /// <summary>
+    /// A test played in a fresh example scene, in the ship phase, with the plug-in loaded. It puts
+    /// back the config file, the handicap state and the scene when it ends.
+    /// </summary>
+    public abstract class RoundTest : IDisposable
+    {
+        protected const int Seed = 1234;
+        protected const string RecordKey = "HandicappedCompany_RejoinState_v1";
+        protected GameScene Scene;
+        private readonly string _config;
+
+        protected RoundTest()
+        {
+            _config = File.ReadAllText(PluginHost.Plugin.Config.ConfigFilePath);
+            Scene = GameScene.Build(solo: false);
+        }
+
+        protected static HandicapState State => HandicapState.Instance;
+
+        /// <summary>Edits the config file as a user would: each "Key = value" replaces that key's line.</summary>
+        protected static void SetConfig(params string[] lines)
+        {
+            string path = PluginHost.Plugin.Config.ConfigFilePath;
+            string text = File.ReadAllText(path);
+            foreach (string line in lines)
+                text = Regex.Replace(text, "^" + line.Split(' ')[0] + " = .*$", line, RegexOptions.Multiline);
+            File.WriteAllText(path, text);
+        }
+
+        protected static void OnlyEnable(HandicapType handicap) =>
+            SetConfig(Enum.GetValues<HandicapType>().Skip(1).Select(h => $"{h} = {(h == handicap ? "true" : "false")}").ToArray());
+
+        protected string Roll(int levelId = 0) => PluginHost.Capture(() => Scene.Round.GenerateNewLevelClientRpc(Seed, levelId));
+
+        protected string Play(float seconds) => PluginHost.Capture(() =>
+        {
+            for (float played = 0f; played < seconds - 0.01f; played += 0.02f)
+                HostLoop.Frame(0.02f);
+        });
+
+        protected void Land()
+        {
+            Scene.Start.inShipPhase = false;
+            Scene.Start.shipHasLanded = true;
+            Scene.Day.currentDayTimeStarted = true;
+        }
+
+        /// <summary>Quits mid-round and comes back to a new scene with the ship landed on that seed and level.</summary>
+        protected void Reconnect(int seed = Seed, int levelId = 0)
+        {
+            UnityEngine.Object.DestroyImmediate(Scene.Round);
+            HostLoop.UnloadScene();
+            Scene = GameScene.Build(solo: false);
+            Scene.Start.randomMapSeed = seed;
+            Scene.Start.currentLevelID = levelId;
+            Scene.Start.currentLevel = Scene.Round.currentLevel = Scene.Start.levels[levelId];
+            Land();
+        }
+
+        public virtual void Dispose()
+        {
+            File.WriteAllText(PluginHost.Plugin.Config.ConfigFilePath, _config);
+            State.ReloadConfig();
+            State.ResetHandicap();
+            State.NeedsHudRevealAfterRound = false;
+            HostLoop.UnloadScene();
         }
     }
 }
