@@ -71,7 +71,13 @@ namespace HandicappedCompany.Tests
             Scene = GameScene.Build(solo: false);
         }
 
+        private static readonly System.Reflection.FieldInfo RngField = typeof(HandicapState).GetField(nameof(HandicapState.Rng));
+        private static readonly Random SharedRng = State.Rng;
+
         protected static HandicapState State => HandicapState.Instance;
+
+        /// <summary>From now on the shared generator draws this value, in [0, 1), every time.</summary>
+        protected static void FixRandom(double value) => RngField.SetValue(State, new FixedRandom(value));
 
         /// <summary>Edits the config file as a user would: each "Key = value" replaces that key's line.</summary>
         protected static void SetConfig(params string[] lines)
@@ -115,11 +121,24 @@ namespace HandicappedCompany.Tests
 
         public virtual void Dispose()
         {
+            RngField.SetValue(State, SharedRng);
             File.WriteAllText(PluginHost.Plugin.Config.ConfigFilePath, _config);
             State.ReloadConfig();
             State.ResetHandicap();
             State.NeedsHudRevealAfterRound = false;
             HostLoop.UnloadScene();
+        }
+
+        private sealed class FixedRandom : Random
+        {
+            private readonly double _value;
+
+            public FixedRandom(double value)
+            {
+                _value = value;
+            }
+
+            protected override double Sample() => _value;
         }
     }
 }

@@ -496,11 +496,15 @@ namespace HandicappedCompany.Patches
             }
         }
 
+        /// <summary>
+        /// Only crouching down is refused; standing up passes, so ActivateHandicap can stand a
+        /// crouching player up.
+        /// </summary>
         [HarmonyPatch("Crouch")]
         [HarmonyPrefix]
-        private static bool CrouchPrefix(PlayerControllerB __instance)
+        private static bool CrouchPrefix(PlayerControllerB __instance, bool crouch)
         {
-            if (HandicapState.Instance.IsActive(HandicapType.Hyperactive) && HandicapState.IsLocalPlayer(__instance))
+            if (crouch && HandicapState.Instance.IsActive(HandicapType.Hyperactive) && HandicapState.IsLocalPlayer(__instance))
                 return false;
             return true;
         }
