@@ -85,6 +85,9 @@ namespace UnityEngine
             HostLoop.Wake(this);
         }
 
+        /// <summary>The first active object of that name.</summary>
+        public static GameObject Find(string name) => HostLoop.objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>The component's Awake runs at once when the object is active.</summary>
