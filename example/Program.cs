@@ -168,7 +168,7 @@ namespace HandicappedCompany.Example
             bool micOn = settings.micEnabled && !_scene.Start.voiceChatModule.IsMuted;
             GrabbableObject held = Local.currentlyHeldObjectServer;
             Console.WriteLine(
-                $"[status] {phase}: speed {Local.movementSpeed:0.00}, moved {Vector3.Distance(from, Local.transform.position):0.0} m, " +
+                $"[status] {Time.time:0.0} s, {phase}: speed {Local.movementSpeed:0.00}, moved {Vector3.Distance(from, Local.transform.position):0.0} m, " +
                 $"weight {Local.carryWeight:0.00}, health {Local.health}, fear {_scene.Start.fearLevel:0.00}, drunk {Local.drunkness:0.00}, " +
                 $"insanity {Local.insanityLevel:0.0}, gamma {_scene.Gamma.gamma.value.w:0.00}, volume {AudioListener.volume:0.00}, " +
                 $"mic {(micOn ? "on" : "off")}, HUD {(_scene.Hud.hudHidden ? "hidden" : "shown")}, " +
