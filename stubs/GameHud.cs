@@ -13,9 +13,7 @@ using UnityEngine.UI;
 public enum ScreenShakeType
 {
     Small,
-    Big,
-    Long,
-    VeryStrong
+    Big
 }
 
 public class HUDManager : NetworkBehaviour
@@ -67,7 +65,6 @@ public class HUDManager : NetworkBehaviour
 
 public class IngamePlayerSettings : MonoBehaviour
 {
-    [Serializable]
     public class Settings
     {
         public float masterVolume = 1f;
