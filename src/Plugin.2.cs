@@ -267,7 +267,7 @@ namespace HandicappedCompany
         /// <summary>
         /// Re-reads the file only when asked to and when the file exists, then rebuilds
         /// AvailableHandicaps. For example, with Blind and Deaf set to false, the rebuilt list
-        /// holds the other seventeen handicaps.
+        /// holds the other sixteen handicaps.
         /// </summary>
         public void ReloadConfig(bool reloadFromDisk = true)
         {

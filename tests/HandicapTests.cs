@@ -148,7 +148,7 @@ namespace HandicappedCompany.Tests
             Scene.Teammate.DamagePlayerFromOtherClientServerRpc(10, Vector3.forward, 0);
 
             Assert.Contains("with force 0", log);
-            Assert.Equal(100 - 5 - 1 - 5 - 10, Scene.Teammate.health);
+            Assert.Equal(100 - 5 - 0 - 5 - 10, Scene.Teammate.health);
             Assert.Equal(10, Scene.Shovel.shovelHitForce);
         }
 

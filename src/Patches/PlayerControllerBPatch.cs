@@ -653,7 +653,8 @@ namespace HandicappedCompany.Patches
 
         /// <summary>
         /// While the Weak local player's shovel is swinging, halves damage dealt to other players,
-        /// with a minimum of 1. Example: 5 becomes 2, and 1 stays 1.
+        /// with a minimum of 1; a hit with no force stays harmless. Example: 5 becomes 2, 1 stays 1
+        /// and 0 stays 0.
         /// </summary>
         [HarmonyPatch("DamagePlayerFromOtherClientServerRpc")]
         [HarmonyPrefix]
@@ -661,7 +662,7 @@ namespace HandicappedCompany.Patches
         {
             var plugin = HandicapState.Instance;
             if (plugin.IsWeakLocalShovelSwinging && plugin.IsActive(HandicapType.Weak))
-                damageAmount = Mathf.Max(1, damageAmount / 2);
+                damageAmount = Mathf.Min(damageAmount, Mathf.Max(1, damageAmount / 2));
         }
     }
 }
