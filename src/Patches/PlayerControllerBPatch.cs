@@ -191,7 +191,7 @@ namespace HandicappedCompany.Patches
         /// Punishes standing still after landing: idling raises fear toward 0.74 and then deals
         /// damage, while moving or being inside the ship lowers it.
         /// </summary>
-        private static void UpdateHyperactive(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateHyperactive(PlayerControllerB player, HandicapState state, float dt)
         {
             if (StartOfRound.Instance == null || !StartOfRound.Instance.shipHasLanded)
                 return;
@@ -200,7 +200,7 @@ namespace HandicappedCompany.Patches
             // possible.
             if (player.isInHangarShipRoom || player.isInElevator)
             {
-                plugin.ModFearFactor = Mathf.Max(0f, plugin.ModFearFactor - dt * 0.8f);
+                state.ModFearFactor = Mathf.Max(0f, state.ModFearFactor - dt * 0.8f);
                 return;
             }
 
@@ -210,8 +210,8 @@ namespace HandicappedCompany.Patches
             // Movement is judged by both actual displacement since last frame and input. On a
             // ladder, only vertical input counts, so holding sideways input while stuck still
             // counts as idle.
-            bool isMoving = plugin.HasLastPlayerPosition &&
-                            (player.transform.position - plugin.LastPlayerPosition).sqrMagnitude > 0.0001f;
+            bool isMoving = state.HasLastPlayerPosition &&
+                            (player.transform.position - state.LastPlayerPosition).sqrMagnitude > 0.0001f;
             bool hasMoveInput = player.moveInputVector.sqrMagnitude >= 0.01f;
             bool wasIdle = player.isClimbingLadder
                 ? !isMoving && Mathf.Abs(player.moveInputVector.y) <= 0.05f
@@ -221,30 +221,30 @@ namespace HandicappedCompany.Patches
             {
                 // Fear climbs 1.5 per second, so it reaches the 0.74 cap about half a second after
                 // starting from 0.
-                plugin.ModFearFactor = Mathf.Min(0.74f, plugin.ModFearFactor + dt * 1.5f);
+                state.ModFearFactor = Mathf.Min(0.74f, state.ModFearFactor + dt * 1.5f);
 
                 // At the cap, 1 damage is dealt at most every 0.05 seconds, which is up to about
                 // 20 damage per second.
-                if (plugin.ModFearFactor >= 0.74f && plugin.DamageTimer >= 0.05f)
+                if (state.ModFearFactor >= 0.74f && state.DamageTimer >= 0.05f)
                 {
-                    plugin.DamageTimer = 0f;
+                    state.DamageTimer = 0f;
                     player.DamagePlayer(1, causeOfDeath: CauseOfDeath.Unknown);
                 }
                 return;
             }
 
-            plugin.ModFearFactor = Mathf.Max(0f, plugin.ModFearFactor - dt * 0.5f);
+            state.ModFearFactor = Mathf.Max(0f, state.ModFearFactor - dt * 0.5f);
         }
 
         /// <summary>
         /// Deals fear-scaled damage once per second while the game's fear is at least 0.1, and
         /// plays random hallucination sounds after landing.
         /// </summary>
-        private static void UpdateParanoid(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateParanoid(PlayerControllerB player, HandicapState state, float dt)
         {
             if (StartOfRound.Instance != null
                 && StartOfRound.Instance.fearLevel >= 0.1f
-                && plugin.DamageTimer >= 1f)
+                && state.DamageTimer >= 1f)
             {
                 if (player.health > 1)
                 {
@@ -264,18 +264,18 @@ namespace HandicappedCompany.Patches
 
                 // The timer is reset even when health was 1 and no damage was dealt, so the next
                 // check waits another full second.
-                plugin.DamageTimer = 0f;
+                state.DamageTimer = 0f;
             }
 
             if (StartOfRound.Instance != null && StartOfRound.Instance.shipHasLanded)
             {
-                plugin.HallucinationTimer += dt;
+                state.HallucinationTimer += dt;
                 // When the timer passes the scheduled delay, it is cleared and a new delay is
                 // chosen before the sound plays.
-                if (plugin.HallucinationTimer >= plugin.NextHallucinationDelay)
+                if (state.HallucinationTimer >= state.NextHallucinationDelay)
                 {
-                    plugin.HallucinationTimer = 0f;
-                    plugin.ScheduleNextHallucination();
+                    state.HallucinationTimer = 0f;
+                    state.ScheduleNextHallucination();
                     HallucinationAudio.PlayRandomHallucination(player);
                 }
             }
@@ -285,7 +285,7 @@ namespace HandicappedCompany.Patches
         /// After landing and outside the terminal and quick menu, counts down and then fires a
         /// white flash with ear ringing, scheduling the next flash each time.
         /// </summary>
-        private static void UpdateLobotomy(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateLobotomy(PlayerControllerB player, HandicapState state, float dt)
         {
             if (StartOfRound.Instance == null || !StartOfRound.Instance.shipHasLanded)
                 return;
@@ -293,13 +293,13 @@ namespace HandicappedCompany.Patches
             if (player.inTerminalMenu || (player.quickMenuManager != null && player.quickMenuManager.isMenuOpen))
                 return;
 
-            plugin.LobotomyCountdown -= dt;
-            if (plugin.LobotomyCountdown <= 0f)
+            state.LobotomyCountdown -= dt;
+            if (state.LobotomyCountdown <= 0f)
             {
-                plugin.ScheduleNextLobotomyFlash();
+                state.ScheduleNextLobotomyFlash();
 
                 // Random intensity in [0.75, 1.0) for the visual flash
-                float intensity = 0.75f + (float)(plugin.Rng.NextDouble() * 0.25);
+                float intensity = 0.75f + (float)(state.Rng.NextDouble() * 0.25);
 
                 // Max is used so a weaker roll never cuts short a stronger flash or ringing
                 // already running. Example: an intensity of 0.8 rings the ears for at least 0.68.
@@ -315,7 +315,7 @@ namespace HandicappedCompany.Patches
         /// Ties movement speed to the local player's voice chat amplitude, smoothing changes
         /// between frames.
         /// </summary>
-        private static void UpdateTalkative(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateTalkative(PlayerControllerB player, HandicapState state, float dt)
         {
             if (IngamePlayerSettings.Instance == null ||
                 !IngamePlayerSettings.Instance.settings.micEnabled ||
@@ -341,25 +341,25 @@ namespace HandicappedCompany.Patches
 
             // Speed rises four times faster than it falls, so speech takes effect quickly and
             // fades out gently.
-            float lerpMultiplier = targetSpeed > plugin.TalkativeCurrentSpeed ? 10f : 2.5f;
-            plugin.TalkativeCurrentSpeed = Mathf.Lerp(plugin.TalkativeCurrentSpeed, targetSpeed, dt * lerpMultiplier);
-            player.movementSpeed = plugin.TalkativeCurrentSpeed;
+            float lerpMultiplier = targetSpeed > state.TalkativeCurrentSpeed ? 10f : 2.5f;
+            state.TalkativeCurrentSpeed = Mathf.Lerp(state.TalkativeCurrentSpeed, targetSpeed, dt * lerpMultiplier);
+            player.movementSpeed = state.TalkativeCurrentSpeed;
         }
 
         /// <summary>
         /// Once the game's fear is at least 0.4, rolls a 25% drop chance every 4 seconds. The timer
         /// keeps its progress while fear is lower.
         /// </summary>
-        private static void UpdateButterfingers(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateButterfingers(PlayerControllerB player, HandicapState state, float dt)
         {
             if (StartOfRound.Instance == null || StartOfRound.Instance.fearLevel < 0.4f)
                 return;
 
-            plugin.ButterfingersFearTimer += dt;
-            if (plugin.ButterfingersFearTimer >= 4.0f)
+            state.ButterfingersFearTimer += dt;
+            if (state.ButterfingersFearTimer >= 4.0f)
             {
-                plugin.ButterfingersFearTimer = 0f;
-                TryButterfingersDrop(player, plugin, 0.25);
+                state.ButterfingersFearTimer = 0f;
+                TryButterfingersDrop(player, state, 0.25);
             }
         }
 
@@ -367,45 +367,45 @@ namespace HandicappedCompany.Patches
         /// Cycles between awake, where a countdown runs, and asleep, where the screen fades to
         /// black and input is locked until the timer ends or damage wakes the player.
         /// </summary>
-        private static void UpdateNarcoleptic(PlayerControllerB player, HandicapState plugin, float dt)
+        private static void UpdateNarcoleptic(PlayerControllerB player, HandicapState state, float dt)
         {
             if (StartOfRound.Instance == null || !StartOfRound.Instance.shipHasLanded)
                 return;
 
-            if (plugin.NarcolepsySleepRemaining > 0f)
+            if (state.NarcolepsySleepRemaining > 0f)
             {
-                plugin.NarcolepsySleepRemaining -= dt;
+                state.NarcolepsySleepRemaining -= dt;
                 // The fade rises 3.5 per second toward 0.96. Input is locked once it reaches 0.35,
                 // about 0.1 seconds in, and NarcolepsyLockedInput makes this happen only once per
                 // sleep.
-                plugin.NarcolepsyFadeAlpha = Mathf.MoveTowards(plugin.NarcolepsyFadeAlpha, 0.96f, dt * 3.5f);
+                state.NarcolepsyFadeAlpha = Mathf.MoveTowards(state.NarcolepsyFadeAlpha, 0.96f, dt * 3.5f);
 
-                if (plugin.NarcolepsyFadeAlpha >= 0.35f && !plugin.NarcolepsyLockedInput)
+                if (state.NarcolepsyFadeAlpha >= 0.35f && !state.NarcolepsyLockedInput)
                 {
                     player.disableMoveInput = true;
                     player.disableLookInput = true;
-                    plugin.NarcolepsyLockedInput = true;
+                    state.NarcolepsyLockedInput = true;
                 }
 
-                if (plugin.NarcolepsySleepRemaining <= 0f)
+                if (state.NarcolepsySleepRemaining <= 0f)
                 {
-                    plugin.WakeUpFromNarcolepsy(player);
+                    state.WakeUpFromNarcolepsy(player);
                 }
             }
             else
             {
                 // While awake, any leftover fade clears at 2.5 per second.
-                if (plugin.NarcolepsyFadeAlpha > 0f)
-                    plugin.NarcolepsyFadeAlpha = Mathf.MoveTowards(plugin.NarcolepsyFadeAlpha, 0f, dt * 2.5f);
+                if (state.NarcolepsyFadeAlpha > 0f)
+                    state.NarcolepsyFadeAlpha = Mathf.MoveTowards(state.NarcolepsyFadeAlpha, 0f, dt * 2.5f);
 
                 // The countdown pauses in the terminal and in the quick menu.
                 if (!player.inTerminalMenu && (player.quickMenuManager == null || !player.quickMenuManager.isMenuOpen))
                 {
-                    plugin.NarcolepsyCountdown -= dt;
-                    if (plugin.NarcolepsyCountdown <= 0f)
+                    state.NarcolepsyCountdown -= dt;
+                    if (state.NarcolepsyCountdown <= 0f)
                     {
                         // Sleep lasts 5 to 7 seconds. The next frame enters the asleep branch.
-                        plugin.NarcolepsySleepRemaining = (float)(5.0 + plugin.Rng.NextDouble() * 2.0);
+                        state.NarcolepsySleepRemaining = (float)(5.0 + state.Rng.NextDouble() * 2.0);
                     }
                 }
             }
@@ -416,14 +416,14 @@ namespace HandicappedCompany.Patches
         /// is active, the player is local and alive, and the player is holding an item outside grab
         /// or special animations.
         /// </summary>
-        internal static void TryButterfingersDrop(PlayerControllerB player, HandicapState plugin, double chance)
+        internal static void TryButterfingersDrop(PlayerControllerB player, HandicapState state, double chance)
         {
-            if (!plugin.IsActive(HandicapType.Butterfingers) || !HandicapState.IsLocalPlayer(player) ||
+            if (!state.IsActive(HandicapType.Butterfingers) || !HandicapState.IsLocalPlayer(player) ||
                 player.isPlayerDead || !player.isHoldingObject || player.currentlyHeldObjectServer == null ||
                 player.isGrabbingObjectAnimation || player.inSpecialInteractAnimation)
                 return;
 
-            if (plugin.Rng.NextDouble() < chance)
+            if (state.Rng.NextDouble() < chance)
             {
                 player.DiscardHeldObject(false, null, default, true);
             }
@@ -437,12 +437,12 @@ namespace HandicappedCompany.Patches
         [HarmonyPostfix]
         private static void SetPlayerSanityLevelPostfix(PlayerControllerB __instance)
         {
-            var plugin = HandicapState.Instance;
+            var state = HandicapState.Instance;
             if (!HandicapState.IsLocalPlayer(__instance) || __instance.isPlayerDead)
                 return;
 
-            bool intro = plugin.IsActive(HandicapType.Introvert);
-            bool extro = plugin.IsActive(HandicapType.Extrovert);
+            bool intro = state.IsActive(HandicapType.Introvert);
+            bool extro = state.IsActive(HandicapType.Extrovert);
             if (!intro && !extro)
                 return;
 
@@ -471,19 +471,19 @@ namespace HandicappedCompany.Patches
             // not set here and decays in Update.
             if (__instance.insanityLevel >= 50f)
             {
-                plugin.ModFearFactor = 0.76f;
-                if (plugin.DamageTimer >= 0.35f)
+                state.ModFearFactor = 0.76f;
+                if (state.DamageTimer >= 0.35f)
                 {
                     __instance.DamagePlayer(1);
-                    plugin.DamageTimer = 0f;
+                    state.DamageTimer = 0f;
                 }
             }
             else if (__instance.insanityLevel >= 45f)
             {
-                plugin.ModFearFactor = 0.42f;
-                if (!plugin.IntroExtroTipShown)
+                state.ModFearFactor = 0.42f;
+                if (!state.IntroExtroTipShown)
                 {
-                    plugin.IntroExtroTipShown = true;
+                    state.IntroExtroTipShown = true;
                     string tip = intro
                         ? "Get away from people!\nYou'll start taking damage from being introverted!"
                         : "Get back to people!\nYou'll start taking damage from being extroverted!";
@@ -492,7 +492,7 @@ namespace HandicappedCompany.Patches
             }
             else if (__instance.insanityLevel >= 35f)
             {
-                plugin.ModFearFactor = 0.15f;
+                state.ModFearFactor = 0.15f;
             }
         }
 
@@ -527,17 +527,17 @@ namespace HandicappedCompany.Patches
         [HarmonyPrefix]
         private static bool JumpPerformedPrefix(PlayerControllerB __instance)
         {
-            var plugin = HandicapState.Instance;
+            var state = HandicapState.Instance;
             if (!HandicapState.IsLocalPlayer(__instance))
                 return true;
 
             // Jumping is blocked during narcoleptic sleep once input is locked.
-            if (plugin.IsActive(HandicapType.Narcoleptic) && plugin.NarcolepsyLockedInput)
+            if (state.IsActive(HandicapType.Narcoleptic) && state.NarcolepsyLockedInput)
                 return false;
 
-            if (plugin.IsActive(HandicapType.NoLegs) && __instance.twoHanded)
+            if (state.IsActive(HandicapType.NoLegs) && __instance.twoHanded)
             {
-                plugin.ShowCooldownTip("Handicapped Company", "Too heavy to jump with a two-handed item!", 2.5f, false);
+                state.ShowCooldownTip("Handicapped Company", "Too heavy to jump with a two-handed item!", 2.5f, false);
                 return false;
             }
 
@@ -552,12 +552,12 @@ namespace HandicappedCompany.Patches
         [HarmonyPostfix]
         private static void JumpPerformedPostfix(PlayerControllerB __instance)
         {
-            var plugin = HandicapState.Instance;
-            if (!plugin.IsActive(HandicapType.Butterfingers) || !HandicapState.IsLocalPlayer(__instance))
+            var state = HandicapState.Instance;
+            if (!state.IsActive(HandicapType.Butterfingers) || !HandicapState.IsLocalPlayer(__instance))
                 return;
 
             if (IsJumpingRef(__instance))
-                TryButterfingersDrop(__instance, plugin, 0.2);
+                TryButterfingersDrop(__instance, state, 0.2);
         }
 
         [HarmonyPatch("SetHoverTipAndCurrentInteractTrigger")]
@@ -581,17 +581,17 @@ namespace HandicappedCompany.Patches
         [HarmonyPrefix]
         private static bool BeginGrabObjectPrefix(PlayerControllerB __instance)
         {
-            var plugin = HandicapState.Instance;
+            var state = HandicapState.Instance;
             if (!HandicapState.IsLocalPlayer(__instance))
                 return true;
 
-            if (plugin.IsActive(HandicapType.Weak) && TryGetLookedAtTwoHandedItem(__instance, out _))
+            if (state.IsActive(HandicapType.Weak) && TryGetLookedAtTwoHandedItem(__instance, out _))
             {
-                plugin.ShowCooldownTip("Handicapped Company", "You are too weak to pick up two-handed items!", 3f, false);
+                state.ShowCooldownTip("Handicapped Company", "You are too weak to pick up two-handed items!", 3f, false);
                 return false;
             }
 
-            if (plugin.IsActive(HandicapType.Depression) && plugin.Rng.NextDouble() < 0.35)
+            if (state.IsActive(HandicapType.Depression) && state.Rng.NextDouble() < 0.35)
                 return false;
 
             return true;
@@ -640,15 +640,15 @@ namespace HandicappedCompany.Patches
         [HarmonyPostfix]
         private static void DamagePlayerPostfix(PlayerControllerB __instance, int damageNumber)
         {
-            var plugin = HandicapState.Instance;
+            var state = HandicapState.Instance;
             if (damageNumber <= 0 || !HandicapState.IsLocalPlayer(__instance))
                 return;
 
-            if (plugin.IsActive(HandicapType.Narcoleptic))
-                plugin.WakeUpFromNarcolepsy(__instance);
+            if (state.IsActive(HandicapType.Narcoleptic))
+                state.WakeUpFromNarcolepsy(__instance);
 
-            if (plugin.IsActive(HandicapType.Butterfingers))
-                TryButterfingersDrop(__instance, plugin, 0.45);
+            if (state.IsActive(HandicapType.Butterfingers))
+                TryButterfingersDrop(__instance, state, 0.45);
         }
 
         /// <summary>
@@ -660,8 +660,8 @@ namespace HandicappedCompany.Patches
         [HarmonyPrefix]
         private static void WeakShovelPlayerDamagePrefix(ref int damageAmount)
         {
-            var plugin = HandicapState.Instance;
-            if (plugin.IsWeakLocalShovelSwinging && plugin.IsActive(HandicapType.Weak))
+            var state = HandicapState.Instance;
+            if (state.IsWeakLocalShovelSwinging && state.IsActive(HandicapType.Weak))
                 damageAmount = Mathf.Min(damageAmount, Mathf.Max(1, damageAmount / 2));
         }
     }
