@@ -221,23 +221,23 @@ namespace HandicappedCompany
                         _wormHitGround ??= worm.hitGroundSFX;
                     }
 
-                    var bigBird = prefab.GetComponentInChildren<RadMechAI>(true);
-                    if (bigBird != null)
+                    var oldBird = prefab.GetComponentInChildren<RadMechAI>(true);
+                    if (oldBird != null)
                     {
-                        AddClips(OldBirdShots, bigBird.shootGunSFX);
+                        AddClips(OldBirdShots, oldBird.shootGunSFX);
                         // The two LRAD sources may be null, in which case null is passed and
                         // AddClip ignores it.
-                        AddClip(OldBirdBrainwash, bigBird.LocalLRADAudio?.clip);
-                        AddClip(OldBirdBrainwash, bigBird.LocalLRADAudio2?.clip);
+                        AddClip(OldBirdBrainwash, oldBird.LocalLRADAudio?.clip);
+                        AddClip(OldBirdBrainwash, oldBird.LocalLRADAudio2?.clip);
                         // Clips are also taken from every AudioSource in the two LRAD prefabs,
                         // inactive children included, so the pool fills even when the local
                         // sources carry no clip.
-                        CollectAudioSourceClips(OldBirdBrainwash, bigBird.lradAudioPrefab);
-                        CollectAudioSourceClips(OldBirdBrainwash, bigBird.lradAudio2Prefab);
+                        CollectAudioSourceClips(OldBirdBrainwash, oldBird.lradAudioPrefab);
+                        CollectAudioSourceClips(OldBirdBrainwash, oldBird.lradAudio2Prefab);
                         // A rate of 0.05 or less keeps the earlier value, so the salvo never gets
                         // a near-zero interval from a prefab.
-                        if (bigBird.fireRate > 0.05f) _oldBirdFireRate = bigBird.fireRate;
-                        _oldBirdFireRateVariance = bigBird.fireRateVariance;
+                        if (oldBird.fireRate > 0.05f) _oldBirdFireRate = oldBird.fireRate;
+                        _oldBirdFireRateVariance = oldBird.fireRateVariance;
                     }
 
                     var giant = prefab.GetComponentInChildren<ForestGiantAI>(true);
@@ -284,21 +284,21 @@ namespace HandicappedCompany
                         AddClips(HoarderScreeches, hoarder.angryScreechSFX);
                     }
 
-                    var bracken = prefab.GetComponentInChildren<SandSpiderAI>(true);
-                    if (bracken != null)
+                    var spider = prefab.GetComponentInChildren<SandSpiderAI>(true);
+                    if (spider != null)
                     {
-                        AddClips(SpiderFootsteps, bracken.footstepSFX);
+                        AddClips(SpiderFootsteps, spider.footstepSFX);
                     }
 
-                    var bunker = prefab.GetComponentInChildren<DressGirlAI>(true);
-                    if (bunker != null)
+                    var girl = prefab.GetComponentInChildren<DressGirlAI>(true);
+                    if (girl != null)
                     {
-                        _girlSkip ??= bunker.skipWalkSFX;
-                        _girlBreathing ??= bunker.breathingSFX;
+                        _girlSkip ??= girl.skipWalkSFX;
+                        _girlBreathing ??= girl.breathingSFX;
                         // Only the first staring clip is cached, and only when the array has at
                         // least one entry.
-                        if (_girlAppear == null && bunker.appearStaringSFX != null && bunker.appearStaringSFX.Length > 0)
-                            _girlAppear = bunker.appearStaringSFX[0];
+                        if (_girlAppear == null && girl.appearStaringSFX != null && girl.appearStaringSFX.Length > 0)
+                            _girlAppear = girl.appearStaringSFX[0];
                     }
 
                     var nut = prefab.GetComponentInChildren<NutcrackerEnemyAI>(true);
