@@ -24,8 +24,7 @@ namespace HandicappedCompany.Patches
     internal static class PlayerControllerBPatch
     {
         /// <summary>
-        /// Added to carryWeight for the Weighty handicap during Update. Talkative also uses this
-        /// value as its minimum speed.
+        /// Added to carryWeight for the Weighty handicap during Update.
         /// </summary>
         private const float WeightyExtraCarryWeight = 0.6f;
         /// <summary>
@@ -82,7 +81,7 @@ namespace HandicappedCompany.Patches
 
                 // A grounded NoLegs player cannot walk at all. Speed 4.6 is allowed only in the
                 // air, on ladders or in vehicles.
-                __instance.movementSpeed = grounded ? 0f : 4.6f;
+                __instance.movementSpeed = grounded ? 0f : HandicapState.VanillaMovementSpeed;
             }
         }
 
@@ -324,7 +323,7 @@ namespace HandicappedCompany.Patches
             {
                 // Without a working mic or voice module, full speed is given, so a player who
                 // cannot speak is never stuck.
-                player.movementSpeed = 4.6f;
+                player.movementSpeed = HandicapState.VanillaMovementSpeed;
                 return;
             }
 
@@ -333,11 +332,11 @@ namespace HandicappedCompany.Patches
                 ? null
                 : comms.FindPlayer(comms.LocalPlayerName);
 
-            float targetSpeed = WeightyExtraCarryWeight;
+            float targetSpeed = 0.6f;
             // Speaking scales speed at 140 per unit of amplitude, clamped between 0.6 and 4.6.
             // Example: an amplitude of 0.02 gives 2.8. Silence targets 0.6.
             if (myVoice != null && myVoice.IsSpeaking)
-                targetSpeed = Mathf.Clamp(myVoice.Amplitude * 140f, WeightyExtraCarryWeight, 4.6f);
+                targetSpeed = Mathf.Clamp(myVoice.Amplitude * 140f, 0.6f, HandicapState.VanillaMovementSpeed);
 
             // Speed rises four times faster than it falls, so speech takes effect quickly and
             // fades out gently.

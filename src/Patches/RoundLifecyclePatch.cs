@@ -222,7 +222,7 @@ internal static class RoundLifecyclePatch
             case HandicapType.Talkative:
                 // Sets the starting speed on every activation, so a restore also begins from this
                 // value.
-                state.TalkativeCurrentSpeed = 4.6f;
+                state.TalkativeCurrentSpeed = HandicapState.VanillaMovementSpeed;
                 if (HUDManager.Instance != null)
                     HUDManager.Instance.DisplayTip(Title, "You're Talkative!\nTalking controls your movement speed — stay loud to move!", true);
                 break;
