@@ -492,7 +492,7 @@ namespace HandicappedCompany
                 {
                     // ActiveHandicap is already None, so the visor prefix no longer halves health,
                     // and the cracks are redrawn from the real health.
-                    HUDManager.Instance.SetCracksOnVisor((float)localPlayer.health);
+                    HUDManager.Instance.SetCracksOnVisor(localPlayer.health);
                 }
             }
 

@@ -75,8 +75,8 @@ internal static class RoundLifecyclePatch
 
         // Mute is dropped if either rule blocks it. For example, a solo player whose config
         // disallows Mute when solo loses Mute even with the mic on.
-        if (((isSolo && !state.AllowMuteWhenSoloConfig.Value) ||
-             (!micEnabled && !state.AllowMuteWhileMutedConfig.Value)))
+        if ((isSolo && !state.AllowMuteWhenSoloConfig.Value) ||
+            (!micEnabled && !state.AllowMuteWhileMutedConfig.Value))
         {
             available.Remove(HandicapType.Mute);
         }
